@@ -1087,7 +1087,7 @@ public partial class MainWindow : Window
         var loadout = _loadout.ToDictionary(en => en.Slot,
             en => en.Groups.Where(g => g.Selected != null)
                 .ToDictionary(g => g.Group.Name, g => g.Selected!.Name));
-        BoardList.ItemsSource = SlotBoard.Build(current, choices, loadout);
+        BoardList.ItemsSource = SlotBoard.Build(current, choices, loadout, KnownEnchant);
     }
 
     ///<summary>오른쪽 보드에 보이는 셋팅(장비 선택 + 인챈트)을 캐릭터 셋팅에 적용한다</summary>
