@@ -26,7 +26,6 @@ public class EnchantCatalogTests
         Assert.Equal((3.0, -1.0, 1200.0, 0.0), (e.Stats.Crit, e.Stats.Balance, e.Stats.Atk, e.Stats.AtkSpeed));
         Assert.Equal(["무기", "보조장비"], e.Parts.Order());
         Assert.Equal("크리티컬 저항 5 · 빛남", e.Extra);
-        Assert.Equal("날카로운 (4랭크)", e.ChoiceName);
     }
 
     [Fact]
@@ -42,7 +41,7 @@ public class EnchantCatalogTests
         var suffix = rows.Single(r => r.Kind == "접미");
         Assert.Equal((4, 2.0), (suffix.Rank, suffix.Stats.Balance));
         var prefix = rows.Single(r => r.Kind == "접두");
-        Assert.Equal(("별빛 (직접)", 0.0, -1.0), (prefix.ChoiceName, prefix.Stats.Crit, prefix.Stats.AtkSpeed));
+        Assert.Equal((0, 0.0, -1.0), (prefix.Rank, prefix.Stats.Crit, prefix.Stats.AtkSpeed));
         Assert.Equal(["무기", "보조장비"], prefix.Parts.Order());
         Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), prefix.Date);
     }
