@@ -20,9 +20,9 @@ public static class ApiStub
     public const string BadParameter = "OPENAPI00004";
 
     /// <summary>Starts serving on 127.0.0.1:port until the returned listener is closed.</summary>
-    public static HttpListener Start(int port, string key, string? dataPath = null)
+    public static HttpListener Start(int port, string key)
     {
-        var characters = JsonNode.Parse(File.ReadAllText(dataPath ?? Path.Combine(AppContext.BaseDirectory, "characters.json")))!.AsArray();
+        var characters = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "characters.json")))!.AsArray();
         var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
