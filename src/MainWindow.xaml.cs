@@ -51,6 +51,7 @@ public partial class MainWindow : Window
 
     private AppSettings _settings = new();
     private List<ItemDef> _items = [];
+    private bool _itemsUnreadable;
     private List<EnchantDef> _enchants = [];
     private ObservableCollection<Dungeon> _dungeons = [];
     private readonly ObservableCollection<SlotEntry> _loadout = [];
@@ -100,7 +101,7 @@ public partial class MainWindow : Window
         _loading = false;                                // DeriveBase/Recalc가 도는 값 변경은 여기까지 금지
 
         LoadItems();
-        if (_items.Count == 0)                           // 저장된 장비가 하나도 없으면 — 첫 실행
+        if (_items.Count == 0 && !_itemsUnreadable)      // 저장된 장비가 하나도 없으면 — 첫 실행
         {
             WriteBlankItems();
             LoadItems();
@@ -136,10 +137,10 @@ public partial class MainWindow : Window
     private void LoadItems()
     {
         string problems = "";
-        // A failed items read leaves _items empty. The constructor then takes that as a first run
-        // and writes blank items over the file.
+        // A failed items read leaves _items empty and sets _itemsUnreadable, so the constructor
+        // does not take it for a first run and leaves the file as it is.
         try { _items = DataStore.LoadItems(); }
-        catch (Exception ex) { _items = []; problems = "items.json 읽기 실패: " + ex.Message + "\n"; }
+        catch (Exception ex) { _items = []; _itemsUnreadable = true; problems = "items.json 읽기 실패: " + ex.Message + "\n"; }
         try
         {
             _enchants = DataStore.LoadEnchants();
@@ -464,9 +465,9 @@ public partial class MainWindow : Window
         {
             var parsed = EnchantCatalog.ParseSpirit(name);
             // The regex requires a value made only of digits, dots and commas after the + or -
-            // sign. The value is parsed before this check, but it is used only after the check
-            // passes.
-            if (!Regex.IsMatch(name, @"^.+?\s*[+-]\s*[\d.,]+$"))
+            // sign, optionally followed by a percent sign. The value is parsed before this check,
+            // but it is used only after the check passes.
+            if (!Regex.IsMatch(name, @"^.+?\s*[+-]\s*[\d.,]+\s*%?$"))
             { CustomStatus.Text = "정령작은 '스텟+값' 모양이어야 합니다(예: 공격속도+2)."; return; }
             if (!_settings.CustomSpirits.Contains(name) && !SpiritValues.Contains(name))
                 _settings.CustomSpirits.Add(name);
@@ -520,7 +521,7 @@ public partial class MainWindow : Window
                     $"// 직접 추가로 고정 칸 풀기 ({DateTime.Now:yyyy-MM-dd HH:mm})\n"
                     + JsonSerializer.Serialize(items, DataStore.Json));
         }
-        catch (Exception ex) { CustomStatus.Text = "items.json 처리 실패: " + ex.Message; }
+        catch (Exception ex) { CaptureLoadout(); LoadItems(); CustomStatus.Text = "items.json 처리 실패: " + ex.Message; return; }
 
         LoadItems();
         // Base stats are re-derived only when placeholders were released, because only then do the

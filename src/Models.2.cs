@@ -14,7 +14,7 @@ public sealed class SlotEntry : Notifier
         Slot = slot;
         Candidates = candidates;
         _item = candidates[0];
-        Groups = new ObservableCollection<GroupSelection>();
+        Groups = new ObservableCollection<GroupSelection>(_item.Options.Select(g => new GroupSelection(g, Raise)));
     }
 
     public string Slot { get; }

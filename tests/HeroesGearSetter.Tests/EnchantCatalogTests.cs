@@ -84,14 +84,14 @@ public class EnchantCatalogTests
     [Fact]
     public void SpiritGroupOnlyOnNonArmour()
     {
-        var ring = new ItemDef { Name = "반지", Slot = "반지1", Spirit = ["크리티컬 +2", "공격력+300"], CandSpirit = ["밸런스+1", "방어력+100"], ExSpirit = ["공격력+300"] };
+        var ring = new ItemDef { Name = "반지", Slot = "반지1", Spirit = ["크리티컬 +2.0%", "공격력+300"], CandSpirit = ["밸런스+1", "방어력+100"], ExSpirit = ["공격력+300"] };
         var helm = new ItemDef { Name = "투구", Slot = "투구", Spirit = ["크리티컬+2"],
                                  Options = [new OptionGroup { Name = EnchantCatalog.SpiritGroup, Choices = [new OptionChoice { Name = "크리티컬+2" }] }] };
 
         EnchantCatalog.Apply([ring, helm], Catalog(), ownedOnly: true);
 
         var spirit = ring.Options.Single(g => g.Name == EnchantCatalog.SpiritGroup).Choices;
-        Assert.Equal(["크리티컬 +2", "밸런스+1", "방어력+100"], spirit.Select(c => c.Name));
+        Assert.Equal(["크리티컬 +2.0%", "밸런스+1", "방어력+100"], spirit.Select(c => c.Name));
         Assert.Equal((2.0, 1.0, "-"), (spirit[0].Stats.Crit, spirit[1].Stats.Balance, spirit[2].Stats.ToShort()));
         Assert.DoesNotContain(helm.Options, g => g.Name == EnchantCatalog.SpiritGroup);
     }

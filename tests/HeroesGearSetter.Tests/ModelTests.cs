@@ -31,6 +31,11 @@ public class SlotEntryTests
         Assert.Equal(1, entry.Total.Crit);
         Assert.Equal("크리 +1, 밸런스 +5", entry.Summary);
         Assert.Equal(0, sword.Base.Crit);   // the item's own stats are not summed into
+
+        // The first candidate starts with its option groups, so its picks count from the start.
+        var first = new SlotEntry("무기", [Sword()]);
+        first.Select(first.Item.Options[0], new OptionChoice { Name = "정교한 (4랭크)" });
+        Assert.Equal("크리 +2, 밸런스 +5, 공속 +1", first.Summary);
     }
 
     [Fact]
