@@ -78,15 +78,15 @@ namespace HeroesGearSetter
 
             // 같은 슬롯이 둘 이상이면 1·2를 붙인다(한 개면 그대로).
             var bySlot = built.GroupBy(b => b.Def.Slot).ToDictionary(g => g.Key, g => g.Count());
-            var n = new Dictionary<string, int>();
+            var numbers = new Dictionary<string, int>();
             // Numbering walks the display order from above, so the first of two same-slot items
             // becomes e.g. "반지1" and the second "반지2"; a slot with one item keeps its bare name.
-            foreach (var (raw, ItemDef) in built)
-                if (bySlot[ItemDef.Slot] > 1)
+            foreach (var (_, def) in built)
+                if (bySlot[def.Slot] > 1)
                 {
-                    string key = ItemDef.Slot;
-                    n[key] = n.GetValueOrDefault(key) + 1;
-                    ItemDef.Slot = key + n[key];
+                    string key = def.Slot;
+                    numbers[key] = numbers.GetValueOrDefault(key) + 1;
+                    def.Slot = key + numbers[key];
                 }
 
             foreach (var (raw, def) in built)

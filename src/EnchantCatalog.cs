@@ -46,21 +46,21 @@ public static class EnchantCatalog
         foreach (var l in lines.Skip(1))
         {
             var f = SplitCsv(l);
-            string Get(int ex) => ex >= 0 && ex < f.Count ? f[ex].Trim() : "";
+            string Get(int col) => col >= 0 && col < f.Count ? f[col].Trim() : "";
             var name = Get(colName);
             if (name.Length == 0)
                 continue;
             // 기타 = 알려진 칸 외의 기입값 전부(글번호 칸 제외) + 전용 기타 칸
             var extra = new List<string>();
-            for (var ex = 0; ex < head.Count; ex++)
+            for (var col = 0; col < head.Count; col++)
             {
-                if (fixedCols.Contains(ex))
+                if (fixedCols.Contains(col))
                     continue;
-                if (Get(ex).Length == 0)
+                if (Get(col).Length == 0)
                     continue;
-                if (head[ex].Contains("글번호"))
+                if (head[col].Contains("글번호"))
                     continue;
-                extra.Add(head[ex].Replace("(%)", "") + " " + Get(ex));
+                extra.Add(head[col].Replace("(%)", "") + " " + Get(col));
             }
             var extraText = string.Join(" · ", extra.Concat(Get(colEtc).Length > 0 ? [Get(colEtc)] : []));
             var target = Get(colTargets);
@@ -86,22 +86,22 @@ public static class EnchantCatalog
     static List<string> SplitCsv(string line)
     {
         // 따옴표 감싸기 + "" 이스케이프
-        var outp = new List<string>(); var cur = new System.Text.StringBuilder(); var q = false;
+        var fields = new List<string>(); var cur = new System.Text.StringBuilder(); var quoted = false;
         for (int i = 0; i < line.Length; i++)
         {
             var c = line[i];
-            if (q)
+            if (quoted)
             {
                 if (c == '"' && i + 1 < line.Length && line[i + 1] == '"') { cur.Append('"'); i++; }
-                else if (c == '"') q = false;
+                else if (c == '"') quoted = false;
                 else cur.Append(c);
             }
-            else if (c == '"') q = true;
-            else if (c == ',') { outp.Add(cur.ToString()); cur.Clear(); }
+            else if (c == '"') quoted = true;
+            else if (c == ',') { fields.Add(cur.ToString()); cur.Clear(); }
             else cur.Append(c);
         }
-        outp.Add(cur.ToString());
-        return outp;
+        fields.Add(cur.ToString());
+        return fields;
     }
 
     /// <summary>enchants.csv에 항목을 추가하거나(없는 인챈트명) 덮어쓴(있는 인챈트명) 전체 텍스트.
@@ -110,15 +110,15 @@ public static class EnchantCatalog
     {
         // 칸 이동·삭제 후에도 안전하도록 머리글 기준으로 읽고 쓴다.
         // 행을 머리글 칸 수만큼 ""로 만들어 이름으로 찾은 칸만 채운다.
-        static string N(double v) => Math.Abs(v) < 1e-9 ? "" : StatBlock.Num(v);
+        static string Cell(double v) => Math.Abs(v) < 1e-9 ? "" : StatBlock.Num(v);
         var lines = csv.Replace("\r\n", "\n").TrimEnd('\n').Split('\n').ToList();
         if (lines.Count == 0 || lines[0].Trim().Length == 0)
             lines = ["랭크,접두/접미,인챈트명,적용 부위,공격력/마법공격력,공격속도,크리티컬(%),밸런스,크리티컬 저항(%),방어력,생명력,스태미나,추가피해,기타 효과,패치일,패치노트 글번호"];
         var head = SplitCsv(lines[0].TrimStart('\uFEFF'));
 
-        int Ge(string prefix) => head.FindIndex(h => h.Trim().StartsWith(prefix, StringComparison.Ordinal));
+        int Col(string prefix) => head.FindIndex(h => h.Trim().StartsWith(prefix, StringComparison.Ordinal));
 
-        int cName = Ge("인챈트명"), cKind = Ge("접두");
+        int cName = Col("인챈트명"), cKind = Col("접두");
         // 같은 정체성(인챈트명·접두/접미) 행은 제거
         lines = lines.Take(1).Concat(lines.Skip(1).Where(l =>
         {
@@ -128,18 +128,18 @@ public static class EnchantCatalog
         var row = Enumerable.Repeat("", head.Count).ToArray();
         void Set(string prefix, string v)
         {
-            var ex = Ge(prefix);
-            if (ex >= 0) row[ex] = v.Replace(",", " ");
+            var col = Col(prefix);
+            if (col >= 0) row[col] = v.Replace(",", " ");
         }
 
         Set("랭크", rank > 0 ? rank.ToString(System.Globalization.CultureInfo.InvariantCulture) : "");
         Set("접두", kind);
         Set("인챈트명", name);
         Set("적용 부위", target);
-        Set("공격력", N(stats.Atk));
-        Set("공격속도", N(stats.AtkSpeed));
-        if (Ge("크리티컬(") >= 0) Set("크리티컬(", N(stats.Crit)); else Set("크리티컬", N(stats.Crit));
-        Set("밸런스", N(stats.Balance));
+        Set("공격력", Cell(stats.Atk));
+        Set("공격속도", Cell(stats.AtkSpeed));
+        if (Col("크리티컬(") >= 0) Set("크리티컬(", Cell(stats.Crit)); else Set("크리티컬", Cell(stats.Crit));
+        Set("밸런스", Cell(stats.Balance));
         Set("기타", note);
         Set("패치일", DateTime.Now.ToString("yyyy-MM-dd"));
         lines.Add(string.Join(",", row));
@@ -246,12 +246,12 @@ public static class EnchantCatalog
             var parts = item.EnchantParts != null ? item.EnchantParts.ToHashSet() : PartsOfSlot(item.Slot);
             if (parts.Count > 0 || item.CandPrefix is {Count: > 0} || item.CandSuffix is {Count: > 0})
             {
-                (string kind, string group, List<string>? owned, List<string>? cand, List<string>? ex)[] arms =
+                (string kind, string group, List<string>? owned, List<string>? cand, List<string>? ex)[] sides =
                 [
                     ("접두", PrefixGroup, item.OwnedPrefix, item.CandPrefix, item.ExPrefix),
                     ("접미", SuffixGroup, item.OwnedSuffix, item.CandSuffix, item.ExSuffix),
                 ];
-                foreach (var (kind, group, owned, cand, ex) in arms)
+                foreach (var (kind, group, owned, cand, ex) in sides)
                 {
                     if (item.Options.Any(g => g.Name == group))
                         continue;

@@ -547,12 +547,12 @@ public partial class MainWindow : Window
         catch (Exception ex) { SetupStatus.Text = "items.json 읽기 실패: " + ex.Message; return; }
         // The item is found by both slot and name, because two slots can hold items with the same
         // name.
-        var api = items.FirstOrDefault(i => i.Slot == slot && i.Name == entry.Item.Name);
-        if (api == null) { SetupStatus.Text = slot + " 장비를 data/items.json에서 찾지 못했습니다."; return; }
+        var item = items.FirstOrDefault(i => i.Slot == slot && i.Name == entry.Item.Name);
+        if (item == null) { SetupStatus.Text = slot + " 장비를 data/items.json에서 찾지 못했습니다."; return; }
 
         if (!_settings.Loadout.TryGetValue(slot, out var saved))
-            _settings.Loadout[slot] = saved = new SavedSlot { Item = api.Name };
-        var msg = edit(api, saved.Choices);
+            _settings.Loadout[slot] = saved = new SavedSlot { Item = item.Name };
+        var msg = edit(item, saved.Choices);
 
         // The file is rewritten even when edit returns an empty string; the status then simply
         // goes blank.
@@ -754,7 +754,7 @@ public partial class MainWindow : Window
     private void DeriveBase()
     {
         var max = MaxInput();
-        var ring = MaxHotSpringCheck.IsChecked == true ? HotSpring.Stats : new StatBlock();
+        var spring = MaxHotSpringCheck.IsChecked == true ? HotSpring.Stats : new StatBlock();
         var gear = _loadout.Aggregate(new StatBlock(), (t, en) => t + en.Total);
 
         _settings.MaxStats = max;
@@ -763,10 +763,10 @@ public partial class MainWindow : Window
         // a maximum balance of 90 with gear 20 and hot spring 5 gives a base of 65.
         _settings.BaseStats = max + new StatBlock
         {
-            Crit = -ring.Crit - gear.Crit,
-            Balance = -ring.Balance - gear.Balance,
-            AtkSpeed = -ring.AtkSpeed - gear.AtkSpeed,
-            Atk = -ring.Atk - gear.Atk,
+            Crit = -spring.Crit - gear.Crit,
+            Balance = -spring.Balance - gear.Balance,
+            AtkSpeed = -spring.AtkSpeed - gear.AtkSpeed,
+            Atk = -spring.Atk - gear.Atk,
         };
         ShowDerived();
         Recalc();

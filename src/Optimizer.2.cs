@@ -38,8 +38,8 @@ public static class Optimizer
 
         long visited = 0;
 
-        var S0 = new Dictionary<(long, long), State>();
-        Save(S0, new State { Total = baseStats.Clone() }, mins[0]);
+        var states = new Dictionary<(long, long), State>();
+        Save(states, new State { Total = baseStats.Clone() }, mins[0]);
 
         for (int i = 0; i < active.Count; i++)
         {
@@ -55,7 +55,7 @@ public static class Optimizer
                 var pool = new Dictionary<(long, long), State>();
                 // Every item starts from every state of the previous slot. Items of one slot all
                 // feed the same next map, so only one item per slot survives on each key.
-                foreach (var cur in S0.Values)
+                foreach (var cur in states.Values)
                     Save(pool, new State
                     {
                         Total = cur.Total + item.Base,
@@ -86,12 +86,12 @@ public static class Optimizer
                     Save(next, s, remainMin);
             }
 
-            // If no slot is active, S0 keeps only the base state, and the result has no picks.
-            S0 = next;
+            // If no slot is active, states keeps only the base state, and the result has no picks.
+            states = next;
         }
 
         State? best = null;
-        foreach (var s in S0.Values)
+        foreach (var s in states.Values)
             if (best == null || Preferred(s.Total, best.Total, balanceReq, critCap))
                 best = s;
 
@@ -193,8 +193,8 @@ public static class Optimizer
         {
             var item = g.First().Item;
             var opts = g.Where(p => p.Group != null).Select(p => $"{p.Group!.Name}: {p.Choice!.Name}");
-            var oj = string.Join(" / ", opts);
-            lines.Add($"{g.Key,-6} {item.Name}{(oj.Length > 0 ? "  →  " + oj : "")}");
+            var optText = string.Join(" / ", opts);
+            lines.Add($"{g.Key,-6} {item.Name}{(optText.Length > 0 ? "  →  " + optText : "")}");
         }
         return string.Join(Environment.NewLine, lines);
     }
