@@ -62,9 +62,9 @@ public static class SlotBoard
             // An EnchantParts list, when present, overrides the catalog parts for the slot, even
             // when that list is empty.
             bool live = item.EnchantParts != null ? item.EnchantParts.Count > 0 : EnchantCatalog.PartsOfSlot(item.Slot).Count > 0;
-            (var s1, var s2) = Pair(slot, Spirit, item.Spirit, !(EnchantCatalog.IsArmor(item)) && (item.Spirit != null || Has("정령작")), Chosen("정령작"), CurScan("정령작"), null);
-            (var p1, var p2) = Pair(slot, Prefix, item.OwnedPrefix, live || Has("인챈트 접두") || (item.OwnedPrefix is { Count: > 0 }), Chosen("인챈트 접두"), CurScan("인챈트 접두"), isKnown);
-            (var x1, var x2) = Pair(slot, Suffix, item.OwnedSuffix, live || Has("인챈트 접미") || (item.OwnedSuffix is { Count: > 0 }), Chosen("인챈트 접미"), CurScan("인챈트 접미"), isKnown);
+            var (s1, s2) = Pair(slot, Spirit, item.Spirit, !EnchantCatalog.IsArmor(item) && (item.Spirit != null || Has("정령작")), Chosen("정령작"), CurScan("정령작"), null);
+            var (p1, p2) = Pair(slot, Prefix, item.OwnedPrefix, live || Has("인챈트 접두") || item.OwnedPrefix is { Count: > 0 }, Chosen("인챈트 접두"), CurScan("인챈트 접두"), isKnown);
+            var (x1, x2) = Pair(slot, Suffix, item.OwnedSuffix, live || Has("인챈트 접미") || item.OwnedSuffix is { Count: > 0 }, Chosen("인챈트 접미"), CurScan("인챈트 접미"), isKnown);
 
             // A row is dropped only when all three kinds are unavailable. Checking the first cell
             // of each pair is enough, since Empty is always set on both cells together.

@@ -210,7 +210,7 @@ public static class EnchantCatalog
     /// 그렇지 않으면 스탯 없이 이름만 둔다.</summary>
     public static OptionChoice ParseSpirit(string text)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(text.Trim(), @"^(.+?)\s*([+-]\s*[\d.,]+)\s*%?$");
+        var m = Regex.Match(text.Trim(), @"^(.+?)\s*([+-]\s*[\d.,]+)\s*%?$");
         var s = new StatBlock();
         if (m.Success)
         {

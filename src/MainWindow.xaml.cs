@@ -281,7 +281,7 @@ public partial class MainWindow : Window
             // Distinct drops custom spirit values that repeat a built-in one, so no value appears
             // twice in the drop-down.
             foreach (var s in SpiritValues.Concat(_settings.CustomSpirits).Distinct())
-                list.Add(new DropItem(s, s == "없음" ? "없음" : s));
+                list.Add(new DropItem(s, s));
         }
         else
         {

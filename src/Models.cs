@@ -34,9 +34,8 @@ public sealed class StatBlock
     public string ToShort()
     {
         List<string> parts = new();
-        IEnumerable<(string label, double v)> items = new[] { ("크리", Crit), ("밸런스", Balance), ("공속", AtkSpeed), ("공격력", Atk) };
 
-        foreach ((string label, double v) in items)
+        foreach (var (label, v) in new[] { ("크리", Crit), ("밸런스", Balance), ("공속", AtkSpeed), ("공격력", Atk) })
         {
             // Tolerance hides floating-point residue, so a stat that sums to about zero is left
             // out rather than shown as "+0".

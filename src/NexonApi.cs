@@ -107,14 +107,13 @@ public static class NexonApi
             // Entries with neither slot nor name carry nothing to match, so they are dropped.
             if (name.Length == 0 && slot.Length == 0) continue;
 
-            ApiEquipRow row = new()
+            rows.Add(new ApiEquipRow
             {
                 Slot = slot,
                 Name = name,
                 Prefix = Enchant(item, "prefix"),
                 Suffix = Enchant(item, "suffix"),
-            };
-            rows.Add(row);
+            });
         }
 
         return rows;
