@@ -16,6 +16,8 @@ public static class EnchantCatalog
     public const string SuffixGroup = "인챈트 접미";
     public const string NoneChoice = "없음";
     public const string SpiritGroup = "정령작";
+    /// <summary>정령작 문구의 모양: 스탯 이름, 부호 붙은 값, 끝의 %는 있어도 된다.</summary>
+    public const string SpiritPattern = @"^(.+?)\s*([+-]\s*[\d.,]+)\s*%?$";
 
     public static List<EnchantDef> ParseCsv(string text)
     {
@@ -210,7 +212,7 @@ public static class EnchantCatalog
     /// 그렇지 않으면 스탯 없이 이름만 둔다.</summary>
     public static OptionChoice ParseSpirit(string text)
     {
-        var m = Regex.Match(text.Trim(), @"^(.+?)\s*([+-]\s*[\d.,]+)\s*%?$");
+        var m = Regex.Match(text.Trim(), SpiritPattern);
         var s = new StatBlock();
         if (m.Success)
         {

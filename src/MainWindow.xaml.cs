@@ -464,10 +464,10 @@ public partial class MainWindow : Window
         if (CustomKind.SelectedIndex == 2)              // 정령작 — 드롭다운 목록에 더한다
         {
             var parsed = EnchantCatalog.ParseSpirit(name);
-            // The regex requires a value made only of digits, dots and commas after the + or -
-            // sign, optionally followed by a percent sign. The value is parsed before this check,
-            // but it is used only after the check passes.
-            if (!Regex.IsMatch(name, @"^.+?\s*[+-]\s*[\d.,]+\s*%?$"))
+            // ParseSpirit's pattern requires a value made only of digits, dots and commas after the
+            // + or - sign, optionally followed by a percent sign. The value is parsed before this
+            // check, but it is used only after the check passes.
+            if (!Regex.IsMatch(name, EnchantCatalog.SpiritPattern))
             { CustomStatus.Text = "정령작은 '스텟+값' 모양이어야 합니다(예: 공격속도+2)."; return; }
             if (!_settings.CustomSpirits.Contains(name) && !SpiritValues.Contains(name))
                 _settings.CustomSpirits.Add(name);
